@@ -6,6 +6,8 @@ using EnvDTE80;
 using EnvDTE;
 using System.Runtime.InteropServices;
 using System.Threading;
+using Process = System.Diagnostics.Process;
+using Thread = System.Threading.Thread;
 
 namespace InstallToolboxControls
 {
