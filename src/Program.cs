@@ -72,6 +72,12 @@ namespace InstallToolboxControls
                 return;
             }
 
+            // Nothing is installed or removed while Visual Studio is open.
+            if (!CheckVSClosed())
+            {
+                return;
+            }
+
             progID = "VisualStudio.DTE.8.0"; // MSVS 2005 (ver 8.0)
 
             // A fourth argument overrides the default ProgID. An empty value or "-" keeps the

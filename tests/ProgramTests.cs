@@ -4,7 +4,11 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading.Tasks;
 using Xunit;
+
+// While one test runs a process named devenv, every other install would stop at the alert.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace InstallToolboxControls.Tests
 {
@@ -98,6 +102,33 @@ namespace InstallToolboxControls.Tests
             string missing = Path.Combine(home, "Missing.dll");
             string message = Assert.Throws<FileNotFoundException>(() => Assembly.LoadFrom(missing)).Message;
             Assert.Equal(Lines("Installing...", message), Run("-install", "My Controls", missing));
+        }
+
+        [Fact]
+        public void RefusesWhileVisualStudioIsOpen()
+        {
+            Seed("My Controls\tPointer\tOld");
+            // A copy of sleep named devenv counts as an open Visual Studio.
+            string devenv = Path.Combine(home, "devenv");
+            File.Copy("/bin/sleep", devenv);
+            using (Process vs = Process.Start(devenv, "60"))
+            {
+                try
+                {
+                    Task<string> install = Task.Run(() => Run("-install", "My Controls", Control));
+                    using (Process alert = Process.Start("timeout", "30 xdotool search --sync --name ^Information$ key --window %1 Return"))
+                    {
+                        alert.WaitForExit();
+                        Assert.Equal(0, alert.ExitCode);
+                    }
+                    Assert.DoesNotContain("Installing...", install.Result);
+                }
+                finally
+                {
+                    vs.Kill();
+                }
+            }
+            Assert.Equal(new[] { "My Controls\tPointer\tOld" }, Toolbox());
         }
 
         [Fact]
