@@ -23,7 +23,7 @@ int CoRegisterMessageFilter(Unknown *newFilter, Unknown **oldFilter)
 {
     Unknown *previous = current;
 
-    // The filter kept here holds a reference, which passes to the caller with oldFilter.
+    /* The filter kept here holds a reference, which passes to the caller with oldFilter. */
     if (newFilter)
     {
         newFilter->vtbl->AddRef(newFilter);
