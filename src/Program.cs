@@ -27,7 +27,6 @@ namespace InstallToolboxControls
         // Visual Studio version
         private static string progID = null;
 
-        [STAThread]
         // Check Visual Studio is active on the computer
         private static bool IsVSActive()
         {
@@ -63,6 +62,7 @@ namespace InstallToolboxControls
         }
 
    
+        [STAThread]
         static void Main(string[] args)
         {
             // At least two arguments are needed, the mode and the tab name. With fewer, nothing is
@@ -150,7 +150,7 @@ namespace InstallToolboxControls
             DTE dte = (DTE)Activator.CreateInstance(type, true);
 
             // Create temp file name for C# application
-            string fileName = Path.GetFileNameWithoutExtension(Path.GetTempFileName());
+            string fileName = Path.GetFileNameWithoutExtension(Path.GetRandomFileName());
             string TempProjectPath = String.Format("{0}{1}", Path.GetTempPath(), fileName);
 
             // Get C# Windows application template
