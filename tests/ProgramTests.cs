@@ -82,6 +82,8 @@ namespace InstallToolboxControls.Tests
         [Fact]
         public void InstallAddsTabWithControl()
         {
+            // Visual Studio rejects calls while it starts: only the message filter, registered from
+            // Main's single-threaded apartment, has them retried.
             Assert.Equal(Lines("Installing...", "Installation successfully completed."), Run("-install", "My Controls", Control));
             Assert.Equal(new[] { "My Controls\tPointer\tTestControl" }, Toolbox());
         }

@@ -15,9 +15,18 @@ namespace VisualStudio
     /// </summary>
     class Dte
     {
+        // Each instance is busy starting up for its first 300 ms, and rejects calls meanwhile.
+        private static DateTime ready;
+
         public Dte(string version)
         {
+            ready = DateTime.Now.AddMilliseconds(300);
             Windows = new Windows(new ToolBox(version));
+        }
+
+        internal static bool Starting
+        {
+            get { return DateTime.Now < ready; }
         }
 
         public Solution Solution { get; } = new Solution();

@@ -7,6 +7,7 @@ using System.Runtime.InteropServices;
 using System.Runtime.Remoting;
 using System.Runtime.Remoting.Messaging;
 using System.Runtime.Remoting.Proxies;
+using System.Threading;
 using HarmonyLib;
 
 namespace VisualStudio
@@ -91,7 +92,16 @@ namespace VisualStudio
     /// </summary>
     class Automation : RealProxy, IRemotingTypeInfo
     {
+        // RPC_E_SERVERCALL_RETRYLATER
+        private const int RetryLater = unchecked((int)0x8001010A);
+
         private readonly object target;
+
+        /// <summary>
+        /// Asks the calling thread's message filter about a rejected call; see ole32.c.
+        /// </summary>
+        [DllImport("ole32.dll")]
+        private static extern int RetryRejectedCall(int tickCount, int rejectType);
 
         public Automation(object target) : base(typeof(MarshalByRefObject))
         {
@@ -108,6 +118,19 @@ namespace VisualStudio
         public override IMessage Invoke(IMessage msg)
         {
             var call = (IMethodCallMessage)msg;
+            // A starting instance rejects the call as "retry later" (2). Only a single-threaded
+            // apartment has a message filter to ask; elsewhere the call fails at once.
+            int start = Environment.TickCount;
+            while (Dte.Starting)
+            {
+                int wait = Thread.CurrentThread.GetApartmentState() == ApartmentState.STA
+                    ? RetryRejectedCall(Environment.TickCount - start, 2) : -1;
+                if (wait < 0)
+                {
+                    return new ReturnMessage(new COMException("The message filter indicated that the application is busy.", RetryLater), call);
+                }
+                Thread.Sleep(wait);
+            }
             try
             {
                 object result = target.GetType().InvokeMember(call.MethodName,

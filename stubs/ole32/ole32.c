@@ -16,6 +16,14 @@ struct Unknown
     const UnknownVtbl *vtbl;
 };
 
+/* IOleMessageFilter's vtable, up to the slot that the stand-in calls. */
+typedef struct
+{
+    UnknownVtbl unknown;
+    int (*HandleInComingCall)(Unknown *self, int callType, void *caller, int tickCount, void *interfaceInfo);
+    int (*RetryRejectedCall)(Unknown *self, void *callee, int tickCount, int rejectType);
+} MessageFilterVtbl;
+
 static __thread Unknown *current;
 
 /* Makes newFilter (or none, for NULL) the thread's filter and hands back the previous one. */
@@ -38,4 +46,15 @@ int CoRegisterMessageFilter(Unknown *newFilter, Unknown **oldFilter)
         previous->vtbl->Release(previous);
     }
     return 0; /* S_OK */
+}
+
+/* Not ole32's: what COM does when a callee rejects a call of this thread's. It asks the thread's
+   filter, and answers the ms to wait before the retry, or -1, with no filter, to give up. */
+int RetryRejectedCall(int tickCount, int rejectType)
+{
+    if (!current)
+    {
+        return -1;
+    }
+    return ((const MessageFilterVtbl *)current->vtbl)->RetryRejectedCall(current, 0, tickCount, rejectType);
 }
