@@ -165,7 +165,7 @@ namespace InstallToolboxControls
                 try
                 {
                     // Get toolbox window
-                    ToolboxWindow = dte.Windows.Item("{B1E99781-AB81-11D0-B683-00AA00A3EE26}");
+                    ToolboxWindow = dte.Windows.Item(Constants.vsWindowKindToolbox);
                     busy = false;
                 }
                 catch (Exception ex)
@@ -367,7 +367,7 @@ namespace InstallToolboxControls
                 try
                 {
                     // Get toolbox window
-                    ToolboxWindow = dte.Windows.Item("{B1E99781-AB81-11D0-B683-00AA00A3EE26}");
+                    ToolboxWindow = dte.Windows.Item(Constants.vsWindowKindToolbox);
                     busy = false;
                 }
                 catch (Exception ex)
